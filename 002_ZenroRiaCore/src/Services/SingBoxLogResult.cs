@@ -1,0 +1,38 @@
+namespace ZenroRia.Core.Services;
+
+public enum SingBoxLogEvent
+{
+    None,
+    Hysteria2Connected,
+    ConnectedGeo,
+    Hysteria2Disconnected,
+    DiscoverySuccess,
+    DiscoveryBackendFound,
+    DiscoveryFailure,
+    DiscoveryTrigger,
+    DiscoveryInfo,
+    Hysteria2LbInfo,
+    HmacError,
+    RuntimeAuthSessionFailure,
+    DialAuthFailed,
+    AuthFailed,
+    DeviceLimit,
+    DeviceBlocked,
+    QuotaExceeded,
+    SubscriptionExpired,
+    SessionKicked,
+    AccountSuspended,
+    TlsError,
+    ConnectionRefused,
+    TimestampError,
+    GenericError,
+}
+
+public record SingBoxLogResult(
+    SingBoxLogEvent Event,
+    string? Address = null,
+    string? Geo = null,
+    string? ErrorReason = null,
+    string? TransportSource = null,
+    int? Active = null,
+    int? Limit = null);
