@@ -16,15 +16,16 @@ public class BackendTests : IClassFixture<BackendFixture>
         _backend = backend;
     }
 
-    public static (ZenroRiaApiClient Api, SessionManager Session, TokenManager Tokens) Connect(
+    public static (ZenroRiaApiClient Api, SessionManager Session, TokenManager Tokens, DpapiSecureStorage Storage) Connect(
         AppConfig config, string? storePath = null)
     {
-        var tokens = new TokenManager(new DpapiSecureStorage(storePath ?? Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat")));
+        var storage = new DpapiSecureStorage(storePath ?? Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat"));
+        var tokens = new TokenManager(storage);
         var api = new ZenroRiaApiClient(config, tokens);
-        return (api, new SessionManager(tokens, api, NullLogger<SessionManager>.Instance), tokens);
+        return (api, new SessionManager(tokens, api, NullLogger<SessionManager>.Instance), tokens, storage);
     }
 
-    private (ZenroRiaApiClient Api, SessionManager Session, TokenManager Tokens) Connect(string? storePath = null) =>
+    private (ZenroRiaApiClient Api, SessionManager Session, TokenManager Tokens, DpapiSecureStorage Storage) Connect(string? storePath = null) =>
         Connect(new AppConfig { AuthDomain = _backend.Url, AuthBackupDomains = [] }, storePath);
 
     private string MailedCode(string email) =>
@@ -131,7 +132,7 @@ public class BackendTests : IClassFixture<BackendFixture>
     [Fact]
     public async Task NetworkFailureOnRefreshKeepsTheSession()
     {
-        var (_, session, tokens) = Connect(new AppConfig { AuthDomain = $"http://127.0.0.1:{LoopbackServer.FreePort()}", AuthBackupDomains = [] });
+        var (_, session, tokens, _) = Connect(new AppConfig { AuthDomain = $"http://127.0.0.1:{LoopbackServer.FreePort()}", AuthBackupDomains = [] });
         await tokens.SaveTokensAsync(new AuthTokens { AccessToken = "a", RefreshToken = "r", ExpiresAt = DateTime.UtcNow });
         var expired = false;
         session.SessionExpired += (_, _) => expired = true;
@@ -145,7 +146,7 @@ public class BackendTests : IClassFixture<BackendFixture>
     [Fact]
     public async Task BackupDomainServesAccountDataOnlyToASignedInUser()
     {
-        var (api, session, _) = Connect(new AppConfig
+        var (api, session, _, _) = Connect(new AppConfig
         {
             AuthDomain = $"http://127.0.0.1:{LoopbackServer.FreePort()}",
             AuthBackupDomains = [$"http://127.0.0.1:{LoopbackServer.FreePort()}", _backend.Url],

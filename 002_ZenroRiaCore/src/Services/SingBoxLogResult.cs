@@ -1,5 +1,8 @@
 namespace ZenroRia.Core.Services;
 
+/// <summary>
+/// Members from DiscoveryFailure on are errors.
+/// </summary>
 public enum SingBoxLogEvent
 {
     None,
@@ -8,10 +11,10 @@ public enum SingBoxLogEvent
     Hysteria2Disconnected,
     DiscoverySuccess,
     DiscoveryBackendFound,
-    DiscoveryFailure,
     DiscoveryTrigger,
     DiscoveryInfo,
     Hysteria2LbInfo,
+    DiscoveryFailure,
     HmacError,
     RuntimeAuthSessionFailure,
     DialAuthFailed,
