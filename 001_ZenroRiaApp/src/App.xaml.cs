@@ -1,4 +1,4 @@
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
@@ -308,11 +308,11 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    private void ActivateMainWindow()
+    internal void ActivateMainWindow()
     {
         try
         {
-            var mainWindow = _host?.Services.GetService<MainWindow>();
+            var mainWindow = Windows.OfType<MainWindow>().FirstOrDefault();
             if (mainWindow != null)
             {
                 mainWindow.Show();

@@ -194,7 +194,7 @@ public partial class AccountViewModel : ObservableObject
         OpenUrlInBrowser(url);
     }
 
-    private static void OpenUrlInBrowser(string url)
+    internal static void OpenUrlInBrowser(string url)
     {
         try
         {
