@@ -3,6 +3,7 @@
 // them to the console; Google id tokens and codes are taken as proof of a Google user. Every
 // account is on the unpaid "free" plan. Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -12,7 +13,9 @@ var app = builder.Build();
 
 var users = new ConcurrentDictionary<string, User>();
 var sessions = new ConcurrentDictionary<string, Session>();
-var refreshTokens = new ConcurrentDictionary<string, User>();
+// A refresh token ends the access token issued with it when it is used.
+var refreshTokens = new ConcurrentDictionary<string, (User User, string AccessToken)>();
+var webTokens = new ConcurrentDictionary<string, User>();
 var nonces = new ConcurrentDictionary<string, Nonce>();
 var servers = JsonSerializer.Deserialize<List<Server>>(
     File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "servers.json")), JsonSerializerOptions.Web)!;
@@ -32,7 +35,7 @@ object IssueTokens(User user)
     var refresh = RandomToken();
     var session = new Session(user, DateTime.UtcNow + tokenLifetime);
     sessions[access] = session;
-    refreshTokens[refresh] = user;
+    refreshTokens[refresh] = (user, access);
     return new { accessToken = access, refreshToken = refresh, expiresAt = session.ExpiresAt, user = user.Info() };
 }
 
@@ -131,9 +134,11 @@ app.MapPost("/api/auth/telegram/nonce/{id}/exchange", (string id) =>
         : Error(400, "The nonce is not confirmed"));
 
 app.MapPost("/api/auth/refresh", (RefreshBody body) =>
-    refreshTokens.TryRemove(body.RefreshToken ?? "", out var user)
-        ? Results.Ok(IssueTokens(user))
-        : Error(401, "Invalid refresh token"));
+{
+    if (!refreshTokens.TryRemove(body.RefreshToken ?? "", out var issued)) return Error(401, "Invalid refresh token");
+    sessions.TryRemove(issued.AccessToken, out _);
+    return Results.Ok(IssueTokens(issued.User));
+});
 
 app.MapGet("/api/me", (HttpRequest request) =>
     Authorized(request) is { } user
@@ -158,8 +163,17 @@ app.MapGet("/api/users/{id:long}/stats", (long id, HttpRequest request) =>
     : Results.Ok(new { trafficUsedBytes = user.TrafficUsedBytes, trafficLimitBytes = User.FreeTrafficLimitBytes }));
 
 app.MapPost("/api/web-token", (WebTokenBody body, HttpRequest request) =>
-    Authorized(request) == null ? Error(401, "Unauthorized")
-    : Results.Ok(new { url = $"{request.Scheme}://{request.Host}{body.Path}?web_token={RandomToken()}" }));
+{
+    if (Authorized(request) is not { } user) return Error(401, "Unauthorized");
+    var token = RandomToken();
+    webTokens[token] = user;
+    return Results.Ok(new { url = $"{request.Scheme}://{request.Host}{body.Path}?web_token={token}" });
+});
+
+app.MapGet("/dashboard/{**path}", (string? path, string? web_token) =>
+    web_token != null && webTokens.TryGetValue(web_token, out var user)
+        ? Results.Content($"<html><body>Dashboard /{WebUtility.HtmlEncode(path)}: {WebUtility.HtmlEncode(user.DisplayName)}, {user.Plan} plan.</body></html>", "text/html")
+        : Results.Content("<html><body>This link is not valid.</body></html>", "text/html", statusCode: 401));
 
 app.Run();
 

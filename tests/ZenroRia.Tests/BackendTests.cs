@@ -112,10 +112,14 @@ public class BackendTests : IClassFixture<BackendFixture>
         Assert.Equal(signIn!.User!.Id, session!.User!.Id);
         Assert.Equal("free", session.Subscription!.Plan);
 
-        Assert.True(await restored.Session.EnsureFreshTokenAsync(TimeSpan.FromHours(2)));
-        var refreshed = await restored.Tokens.GetTokensAsync();
+        var stale = (await restored.Tokens.GetTokensAsync())!;
+        stale.ExpiresAt = DateTime.UtcNow.AddSeconds(30);
+        await restored.Tokens.SaveTokensAsync(stale);
+        var refreshed = (await restored.Session.GetCurrentSessionAsync())!.Tokens;
         Assert.NotEqual(signIn.RefreshToken, refreshed!.RefreshToken);
         Assert.Equal(signIn.User.Id, refreshed.User!.Id);
+        // The refresh ended the first access token, so this PC is still one device.
+        Assert.Equal(1, (await restored.Api.GetDevicesAsync()).DevicesUsed);
 
         // The first refresh token was rotated out, so the server refuses it.
         signIn.ExpiresAt = DateTime.UtcNow.AddMinutes(-1);
@@ -123,7 +127,7 @@ public class BackendTests : IClassFixture<BackendFixture>
         string? reason = null;
         restored.Session.SessionExpired += (_, e) => reason = e.Reason;
 
-        Assert.False(await restored.Session.EnsureFreshTokenAsync(TimeSpan.FromMinutes(5)));
+        Assert.Null(await restored.Session.GetCurrentSessionAsync());
         Assert.Contains("Invalid refresh token", reason);
         Assert.False(restored.Session.IsLoggedIn);
         Assert.Null(await restored.Tokens.GetTokensAsync());
@@ -162,7 +166,11 @@ public class BackendTests : IClassFixture<BackendFixture>
         Assert.Equal((1, 3), (devices.DevicesUsed, devices.DeviceLimit));
         Assert.True((await api.GetUserStatsAsync(tokens!.User!.Id)).TrafficLimitBytes > 0);
         Assert.Equal(403, (await Assert.ThrowsAsync<ZenroRiaApiException>(() => api.GetUserStatsAsync(tokens.User.Id + 1000))).StatusCode);
-        Assert.StartsWith(_backend.Url + "/dashboard/plans?web_token=", (await api.GetWebTokenAsync("/dashboard/plans")).Url);
+        var dashboard = (await api.GetWebTokenAsync("/dashboard/plans")).Url;
+        Assert.StartsWith(_backend.Url + "/dashboard/plans?web_token=", dashboard);
+        using var browser = new HttpClient();
+        Assert.Contains("free plan", await browser.GetStringAsync(dashboard));
+        Assert.Equal(401, (int)(await browser.GetAsync(dashboard + "0")).StatusCode);
         Assert.Contains((await api.GetServersAsync()), s => s.Id == "de" && s.City == "Frankfurt");
     }
 }

@@ -123,14 +123,15 @@ public class VpnConnectionManagerTests : IClassFixture<BackendFixture>
     {
         public ConcurrentQueue<string> Configs { get; } = new();
         public int Stops { get; private set; }
+        public Task Gate { get; set; } = Task.CompletedTask;
         public event EventHandler<string>? LogLineReceived;
         public event EventHandler<int>? Exited;
         public event EventHandler<TrafficStats>? TrafficUpdated;
 
-        public Task StartAsync(string configJson)
+        public async Task StartAsync(string configJson)
         {
             Configs.Enqueue(configJson);
-            return Task.CompletedTask;
+            await Gate;
         }
 
         public Task StopAsync()
@@ -202,13 +203,57 @@ public class VpnConnectionManagerTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
-    public async Task SingBoxExitingByItselfIsAnError()
+    public async Task SingBoxExitingByItselfDuringASwitchIsAnErrorWithoutSwitchData()
     {
         var (vpn, singBox) = await FakeConnectedAsync();
+        await vpn.SelectServerAsync(new ServerInfo { Id = "de", Name = "Germany" });
+        Assert.NotNull(vpn.LastGeoSwitchRequestedAtUtc);
 
         singBox.Exit(3);
 
         Assert.Equal(ConnectionState.Error, vpn.CurrentState);
         Assert.Equal("sing-box stopped (exit code 3)", _progress.Last());
+        Assert.Equal((null, null), (vpn.ReconnectReason, vpn.LastGeoSwitchRequestedAtUtc));
+    }
+
+    [Fact]
+    public async Task DisconnectDuringASwitchStopsTheSingBoxItStarted()
+    {
+        var (vpn, singBox) = await FakeConnectedAsync();
+        var gate = new TaskCompletionSource();
+        singBox.Gate = gate.Task;
+        var switching = vpn.SelectServerAsync(new ServerInfo { Id = "de", Name = "Germany" });
+        await WaitUntil(() => singBox.Configs.Count == 2);
+
+        await vpn.DisconnectAsync();
+        gate.SetResult();
+        await switching;
+
+        Assert.Equal(2, singBox.Stops);
+        Assert.Equal(ConnectionState.Disconnected, vpn.CurrentState);
+    }
+
+    [Fact]
+    public async Task AutoChoiceOutlivesTheReportedGeoAndServersComeWithAFreshToken()
+    {
+        var (vpn, singBox) = await FakeConnectedAsync();
+        ServerInfo? reported = null;
+        vpn.ConnectedServerChanged += (_, server) => reported = server;
+
+        singBox.Print("INFO[0001] outbound/hysteria2-lb[hysteria2-lb-auto]: connected GEO: de");
+        await WaitUntil(() => reported != null);
+        Assert.Equal("de", reported!.Id);
+        Assert.Null(vpn.CurrentServer);
+
+        var stale = (await _tokens.GetTokensAsync())!;
+        stale.ExpiresAt = DateTime.UtcNow.AddSeconds(30);
+        await _tokens.SaveTokensAsync(stale);
+        var servers = await vpn.GetAvailableServersAsync();
+        Assert.NotEqual(stale.AccessToken, await _tokens.GetAccessTokenAsync());
+
+        await vpn.SelectServerAsync(servers.Single(s => s.Id == "de"));
+        await vpn.SelectServerAsync(servers.Single(s => s.Id == "auto"));
+        Assert.Contains("\"geo\":\"auto\"", singBox.Configs.Last());
+        Assert.Equal(3, singBox.Configs.Count);
     }
 }

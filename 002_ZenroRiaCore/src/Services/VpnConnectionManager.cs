@@ -19,7 +19,6 @@ public class VpnConnectionManager
     private readonly ISecureStorage _storage;
     private readonly AppConfig _config;
     private readonly ILogger<VpnConnectionManager> _logger;
-    private List<ServerInfo>? _servers;
     private string _logLevel = "info";
     private int _connectAttempt;
     private bool _tokenRefreshed;
@@ -60,7 +59,7 @@ public class VpnConnectionManager
     }
 
     public ConnectionState CurrentState { get; private set; } = ConnectionState.Disconnected;
-    /// <summary>The selected or connected server; null means automatic choice.</summary>
+    /// <summary>The selected server; null or an "auto" entry means automatic choice.</summary>
     public ServerInfo? CurrentServer { get; private set; }
     public DateTime? CurrentSessionStartedAtUtc { get; private set; }
     public string? ConnectedBackendIp { get; private set; }
@@ -101,6 +100,12 @@ public class VpnConnectionManager
 
             Progress("Starting sing-box…");
             await _singBox.StartAsync(BuildSingBoxConfig(settings, session?.Tokens?.AccessToken ?? ""));
+            // StartAsync stopped the old sing-box first, so a disconnect meanwhile stopped nothing.
+            if (attempt != _connectAttempt)
+            {
+                await _singBox.StopAsync();
+                return;
+            }
             Progress("Looking for a server…");
         }
         catch (Exception ex)
@@ -127,7 +132,7 @@ public class VpnConnectionManager
     {
         CurrentServer = server;
         SelectedServerChanged?.Invoke(this, server);
-        if (CurrentState is ConnectionState.Connected or ConnectionState.Switching)
+        if (CurrentState is ConnectionState.Connecting or ConnectionState.Connected or ConnectionState.Switching)
         {
             ReconnectReason = $"Switching to {server.Name}…";
             LastGeoSwitchRequestedAtUtc = DateTime.UtcNow;
@@ -137,8 +142,11 @@ public class VpnConnectionManager
 
     public Task<UserSession?> GetSessionAsync() => _sessionManager.GetCurrentSessionAsync();
 
-    public async Task<List<ServerInfo>> GetAvailableServersAsync() =>
-        _servers ??= await _api.GetServersAsync();
+    public async Task<List<ServerInfo>> GetAvailableServersAsync()
+    {
+        await _sessionManager.EnsureFreshTokenAsync(TimeSpan.FromMinutes(1));
+        return await _api.GetServersAsync();
+    }
 
     private async Task OnLogLineAsync(string line)
     {
@@ -160,11 +168,7 @@ public class VpnConnectionManager
             case SingBoxLogEvent.ConnectedGeo when result.Geo != null:
                 var geo = GeoNormalizer.ToAlpha2Lower(result.Geo);
                 var server = (await GetAvailableServersAsync()).FirstOrDefault(s => GeoNormalizer.ToAlpha2Lower(s.Id) == geo);
-                if (server != null)
-                {
-                    CurrentServer = server;
-                    ConnectedServerChanged?.Invoke(this, server);
-                }
+                if (server != null) ConnectedServerChanged?.Invoke(this, server);
                 break;
 
             case SingBoxLogEvent.DiscoveryBackendFound:
@@ -255,6 +259,8 @@ public class VpnConnectionManager
     private void SetState(ConnectionState state)
     {
         CurrentState = state;
+        // A failed connect or switch leaves nothing for a later reconnect to show or time.
+        if (state == ConnectionState.Error) (ReconnectReason, LastGeoSwitchRequestedAtUtc) = (null, null);
         StateChanged?.Invoke(this, state);
     }
 
@@ -273,7 +279,7 @@ public class VpnConnectionManager
         settings.SplitTunnelApps = await _storage.GetAsync("split_tunnel_apps") ?? settings.SplitTunnelApps;
         settings.SplitTunnelMode = await _storage.GetAsync("split_tunnel_mode") ?? settings.SplitTunnelMode;
         settings.LogLevel = await _storage.GetAsync("log_level") ?? settings.LogLevel;
-        _logLevel = settings.LogLevel;
+        _logLevel = await GetBoolAsync("enable_logging", true) ? settings.LogLevel : "none";
 
         if (int.TryParse(await _storage.GetAsync("clash_api_port"), out var port))
             _config.ClashApiPort = port;

@@ -104,6 +104,9 @@ public class SessionManager
     public async Task<UserSession?> GetCurrentSessionAsync()
     {
         if (!IsLoggedIn) return null;
+        // A stale token is refreshed first; a refused refresh signs out.
+        await EnsureFreshTokenAsync(TimeSpan.FromMinutes(1));
+        if (!IsLoggedIn) return null;
         var tokens = await _tokenManager.GetTokensAsync();
         return new UserSession { User = _user ?? tokens?.User, Subscription = _subscription, Tokens = tokens };
     }
