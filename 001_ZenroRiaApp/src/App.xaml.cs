@@ -239,9 +239,7 @@ public partial class App : Application
 
             if (sessionManager.IsLoggedIn)
             {
-                // Show tray icon
-                _trayIconManager = Services.GetRequiredService<TrayIconManager>();
-                _trayIconManager.Initialize();
+                OnSignedIn();
 
                 var mainWindow = Services.GetRequiredService<MainWindow>();
                 
@@ -253,16 +251,7 @@ public partial class App : Application
                     mainWindow.Show();
                 }
                 File.AppendAllText(crashPath, $"[{DateTime.Now:O}] MainWindow created (minimized={startMinimized})\n");
-
-                // Handle system resume from sleep/hibernation
-                var vpnManager = Services.GetRequiredService<VpnConnectionManager>();
-                // The resume and expiry handlers are attached only when startup finds a logged-in
-                // session.
-                SystemEvents.PowerModeChanged += (s, args) => OnPowerModeChanged(vpnManager, sessionManager, args);
                 File.AppendAllText(crashPath, $"[{DateTime.Now:O}] Power-state handler registered\n");
-
-                // Session expired → stop VPN, then show login and close main window
-                sessionManager.SessionExpired += OnSessionExpired;
             }
             else
             {
@@ -306,6 +295,27 @@ public partial class App : Application
 
         Serilog.Log.CloseAndFlush();
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Shows the tray icon and attaches the resume and expiry handlers, once per run, for a
+    /// session restored at startup or signed in at the login window.
+    /// </summary>
+    internal void OnSignedIn()
+    {
+        if (_trayIconManager != null) return;
+
+        // Show tray icon
+        _trayIconManager = Services.GetRequiredService<TrayIconManager>();
+        _trayIconManager.Initialize();
+
+        // Handle system resume from sleep/hibernation
+        var sessionManager = Services.GetRequiredService<SessionManager>();
+        var vpnManager = Services.GetRequiredService<VpnConnectionManager>();
+        SystemEvents.PowerModeChanged += (s, args) => OnPowerModeChanged(vpnManager, sessionManager, args);
+
+        // Session expired → stop VPN, then show login and close main window
+        sessionManager.SessionExpired += OnSessionExpired;
     }
 
     internal void ActivateMainWindow()

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using H.NotifyIcon;
 using Serilog;
@@ -11,8 +10,7 @@ namespace ZenroRia.App.Services;
 
 /// <summary>
 /// The notification-area icon: its tooltip shows the connection state, its menu opens the main
-/// window, connects or disconnects, and exits. No icon art ships, so the icon is a plain square
-/// drawn in code.
+/// window, connects or disconnects, and exits.
 /// </summary>
 public class TrayIconManager : IDisposable
 {
@@ -43,7 +41,7 @@ public class TrayIconManager : IDisposable
         menu.Items.Add(new Separator());
         menu.Items.Add(exitMenuItem);
 
-        _taskbarIcon = new TaskbarIcon { IconSource = CreatePlaceholderIcon(), ContextMenu = menu };
+        _taskbarIcon = new TaskbarIcon { IconSource = new BitmapImage(new Uri("pack://application:,,,/src/Assets/tray.ico")), ContextMenu = menu };
         _taskbarIcon.TrayMouseDoubleClick += (_, _) => OpenMainWindow();
         _taskbarIcon.ForceCreate(false);
 
@@ -78,23 +76,6 @@ public class TrayIconManager : IDisposable
         _connectMenuItem.Header = state is ConnectionState.Connected or ConnectionState.Connecting or ConnectionState.Switching
             ? "Disconnect"
             : "Connect";
-    }
-
-    /// <summary>A 16×16 square in the app's accent colour.</summary>
-    private static BitmapSource CreatePlaceholderIcon()
-    {
-        const int size = 16;
-        var pixels = new byte[size * size * 4];
-        for (var i = 0; i < pixels.Length; i += 4)
-        {
-            pixels[i] = 0xF7;     // blue
-            pixels[i + 1] = 0xC3; // green
-            pixels[i + 2] = 0x4F; // red
-            pixels[i + 3] = 0xFF; // alpha
-        }
-        var icon = BitmapSource.Create(size, size, 96, 96, PixelFormats.Bgra32, null, pixels, size * 4);
-        icon.Freeze();
-        return icon;
     }
 
     public void Dispose()

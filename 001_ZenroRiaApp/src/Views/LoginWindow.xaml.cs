@@ -1,6 +1,5 @@
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
-using ZenroRia.App.Services;
 using ZenroRia.App.ViewModels;
 
 namespace ZenroRia.App.Views;
@@ -21,7 +20,12 @@ public partial class LoginWindow : Window
             if (app.ConsumePendingDeepLink() is { } uri)
                 await _viewModel.HandleDeepLinkAsync(uri);
         };
-        Closed += (_, _) => app.DeepLinkReceived -= OnDeepLinkReceived;
+        // A sign-in that completes after the window closed opens nothing.
+        Closed += (_, _) =>
+        {
+            app.DeepLinkReceived -= OnDeepLinkReceived;
+            _viewModel.LoginSucceeded -= OnLoginSucceeded;
+        };
         _viewModel.LoginSucceeded += OnLoginSucceeded;
     }
 
@@ -36,7 +40,7 @@ public partial class LoginWindow : Window
 
     private void OnLoginSucceeded(object? sender, EventArgs e)
     {
-        App.Services.GetRequiredService<TrayIconManager>().Initialize();
+        ((App)Application.Current).OnSignedIn();
         App.Services.GetRequiredService<MainWindow>().Show();
         Close();
     }

@@ -52,14 +52,14 @@ public partial class MainWindow : Window
         if (_forceClose) return;
 
         // The setting is read asynchronously, so the close is held back and then either hidden
-        // to the tray or done for real.
+        // to the tray or done for real once this close has returned.
         e.Cancel = true;
         var minimizeToTray = await _secureStorage.GetAsync("minimize_to_tray");
         if (_closed) return;
         if (minimizeToTray == null || (bool.TryParse(minimizeToTray, out var minimize) && minimize))
             Hide();
         else
-            ForceClose();
+            _ = Dispatcher.InvokeAsync(ForceClose);
     }
 
     private async Task AutoConnectAsync()
