@@ -240,7 +240,7 @@ public partial class AccountViewModel : ObservableObject
     /// <summary>
     /// Binary units: 1536 bytes shows as "1.5 KB", 3221225472 as "3.00 GB".
     /// </summary>
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         if (bytes >= 1073741824) return $"{bytes / 1073741824.0:F2} GB";
         if (bytes >= 1048576) return $"{bytes / 1048576.0:F1} MB";

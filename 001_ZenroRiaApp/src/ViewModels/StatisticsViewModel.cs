@@ -57,8 +57,8 @@ public partial class StatisticsViewModel : ObservableObject
             }
 
             var stats = await _api.GetUserStatsAsync(userId);
-            DataUsed = FormatBytes(stats.TrafficUsedBytes);
-            DataLimit = stats.TrafficLimitBytes > 0 ? FormatBytes(stats.TrafficLimitBytes) : "Unlimited";
+            DataUsed = AccountViewModel.FormatBytes(stats.TrafficUsedBytes);
+            DataLimit = stats.TrafficLimitBytes > 0 ? AccountViewModel.FormatBytes(stats.TrafficLimitBytes) : "Unlimited";
             DataUsagePercent = stats.TrafficLimitBytes > 0 ? (double)stats.TrafficUsedBytes / stats.TrafficLimitBytes * 100 : 0;
 
             var devices = await _api.GetDevicesAsync();
@@ -75,12 +75,4 @@ public partial class StatisticsViewModel : ObservableObject
             IsLoading = false;
         }
     }
-
-    private static string FormatBytes(long bytes) => bytes switch
-    {
-        >= 1073741824 => $"{bytes / 1073741824.0:F2} GB",
-        >= 1048576 => $"{bytes / 1048576.0:F1} MB",
-        >= 1024 => $"{bytes / 1024.0:F1} KB",
-        _ => $"{bytes} B",
-    };
 }
