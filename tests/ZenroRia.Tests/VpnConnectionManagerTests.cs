@@ -234,6 +234,27 @@ public class VpnConnectionManagerTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
+    public async Task QuickPicksStartOneAtATimeAndOnlyTheLastIsLeftStarted()
+    {
+        var (vpn, singBox) = await FakeConnectedAsync();
+        var gate = new TaskCompletionSource();
+        singBox.Gate = gate.Task;
+        var germany = vpn.SelectServerAsync(new ServerInfo { Id = "de", Name = "Germany" });
+        await WaitUntil(() => singBox.Configs.Count == 2);
+        var netherlands = vpn.SelectServerAsync(new ServerInfo { Id = "nl", Name = "Netherlands" });
+        var france = vpn.SelectServerAsync(new ServerInfo { Id = "fr", Name = "France" });
+        await Task.Delay(300);
+        Assert.Equal(2, singBox.Configs.Count);
+
+        gate.SetResult();
+        await Task.WhenAll(germany, netherlands, france);
+
+        Assert.Equal(3, singBox.Configs.Count);
+        Assert.Contains("\"geo\":\"fr\"", singBox.Configs.Last());
+        Assert.Equal(1, singBox.Stops);
+    }
+
+    [Fact]
     public async Task AutoChoiceOutlivesTheReportedGeoAndServersComeWithAFreshToken()
     {
         var (vpn, singBox) = await FakeConnectedAsync();

@@ -21,6 +21,7 @@ public class VpnConnectionManager
     private readonly ILogger<VpnConnectionManager> _logger;
     private string _logLevel = "info";
     private int _connectAttempt;
+    private readonly SemaphoreSlim _startGate = new(1, 1);
     private bool _tokenRefreshed;
     private bool _refreshingToken;
 
@@ -95,17 +96,23 @@ public class VpnConnectionManager
             Progress("Loading settings…");
             var settings = await LoadSettingsAsync();
             var session = await _sessionManager.GetCurrentSessionAsync();
-            // A disconnect while the session was checked wins over this connect.
-            if (attempt != _connectAttempt) return;
-
-            Progress("Starting sing-box…");
-            await _singBox.StartAsync(BuildSingBoxConfig(settings, session?.Tokens?.AccessToken ?? ""));
-            // StartAsync stopped the old sing-box first, so a disconnect meanwhile stopped nothing.
-            if (attempt != _connectAttempt)
+            // Starts run one at a time: each waits until the one before has returned and stopped its sing-box if superseded.
+            await _startGate.WaitAsync();
+            try
             {
-                await _singBox.StopAsync();
-                return;
+                // A disconnect or newer connect while the session was checked or the gate awaited wins over this connect.
+                if (attempt != _connectAttempt) return;
+
+                Progress("Starting sing-box…");
+                await _singBox.StartAsync(BuildSingBoxConfig(settings, session?.Tokens?.AccessToken ?? ""));
+                // A disconnect during StartAsync stopped nothing and a newer connect waits, so a superseded one stops its own sing-box.
+                if (attempt != _connectAttempt)
+                {
+                    await _singBox.StopAsync();
+                    return;
+                }
             }
+            finally { _startGate.Release(); }
             Progress("Looking for a server…");
         }
         catch (Exception ex)
