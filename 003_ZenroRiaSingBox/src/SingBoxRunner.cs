@@ -17,6 +17,7 @@ public class SingBoxRunner : ISingBoxManager
     private readonly ILogger<SingBoxRunner> _logger;
     private readonly TrafficMonitor _trafficMonitor;
     private Process? _process;
+    private readonly object _launchLock = new();
 
     public event EventHandler<string>? LogLineReceived;
     public event EventHandler<int>? Exited;
@@ -62,18 +63,23 @@ public class SingBoxRunner : ISingBoxManager
             Exited?.Invoke(this, process.ExitCode);
         };
 
-        _process = process;
-        process.Start();
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        _logger.LogInformation("sing-box started (pid {Pid}) with {ConfigPath}", process.Id, configPath);
+        // A StopAsync during the launch waits for it and then stops this process.
+        lock (_launchLock)
+        {
+            _process = process;
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            _logger.LogInformation("sing-box started (pid {Pid}) with {ConfigPath}", process.Id, configPath);
+        }
 
         _ = StartTrafficMonitorAsync(process);
     }
 
     public async Task StopAsync()
     {
-        var process = Interlocked.Exchange(ref _process, null);
+        Process? process;
+        lock (_launchLock) process = Interlocked.Exchange(ref _process, null);
         if (process == null) return;
 
         _trafficMonitor.Stop();

@@ -60,6 +60,32 @@ public class SingBoxRunnerTests
     }
 
     [Fact]
+    public async Task StopDuringTheLaunchStopsTheLaunchedSingBox()
+    {
+        var config = StubConfig();
+        var runner = new SingBoxRunner(config, new ClashApiClient(config), NullLoggerFactory.Instance);
+        var configPath = Path.Combine(config.ConfigDirectory, "sing-box.json");
+        var json = $$$"""{"experimental":{"clash_api":{"external_controller":"127.0.0.1:{{{config.ClashApiPort}}}","secret":"clash-secret"}},"outbounds":[]}""";
+
+        for (var round = 0; round < 6; round++)
+        {
+            if (File.Exists(configPath)) File.Delete(configPath);
+            var start = Task.Run(() => runner.StartAsync(json));
+            while (!File.Exists(configPath)) Thread.SpinWait(10);
+            var wait = System.Diagnostics.Stopwatch.StartNew();
+            while (wait.Elapsed.TotalMicroseconds < 300 + 500 * round) Thread.SpinWait(10);
+            await runner.StopAsync();
+            await start;
+            // A superseded connect in VpnConnectionManager stops again once StartAsync has returned.
+            await runner.StopAsync();
+
+            await Task.Delay(1000);
+            using var probe = new TcpClient();
+            await Assert.ThrowsAnyAsync<SocketException>(() => probe.ConnectAsync("127.0.0.1", config.ClashApiPort));
+        }
+    }
+
+    [Fact]
     public async Task SingBoxEndingByItselfRaisesExitedWithItsCode()
     {
         var config = StubConfig();

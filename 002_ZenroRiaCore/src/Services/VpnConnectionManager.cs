@@ -105,7 +105,7 @@ public class VpnConnectionManager
 
                 Progress("Starting sing-box…");
                 await _singBox.StartAsync(BuildSingBoxConfig(settings, session?.Tokens?.AccessToken ?? ""));
-                // A disconnect during StartAsync stopped nothing and a newer connect waits, so a superseded one stops its own sing-box.
+                // A disconnect before StartAsync launched sing-box stopped nothing and a newer connect waits, so a superseded one stops its own sing-box.
                 if (attempt != _connectAttempt)
                 {
                     await _singBox.StopAsync();
