@@ -271,7 +271,7 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // Dispose tray icon first (prevents ghost icon)
         _trayIconManager?.Dispose();
@@ -284,13 +284,14 @@ public partial class App : Application
         _singleInstanceMutex?.ReleaseMutex();
         _singleInstanceMutex?.Dispose();
 
-        // Stop sing-box before exit
+        // Stop sing-box before exit. OnExit waits for it, since the process ends once this
+        // returns; the stop runs off the UI thread, which this wait blocks.
         var singBox = _host?.Services.GetService<ISingBoxManager>();
-        if (singBox != null) await singBox.StopAsync();
+        if (singBox != null) Task.Run(singBox.StopAsync).GetAwaiter().GetResult();
         _host?.Dispose();
 
         // Flush pending Sentry events with a short timeout
-        await SentrySdk.FlushAsync(TimeSpan.FromSeconds(2));
+        SentrySdk.FlushAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult();
         Sentry.SentrySdk.Close();
 
         Serilog.Log.CloseAndFlush();

@@ -481,7 +481,7 @@ public partial class HomeViewModel : ObservableObject, IDisposable
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
             // Format as HH:MM:SS explicitly to ensure the format matches user preference
-            ConnectionDuration = elapsed.ToString(@"hh\:mm\:ss");
+            ConnectionDuration = $"{(int)elapsed.TotalHours:00}:{elapsed.Minutes:00}:{elapsed.Seconds:00}";
         });
     }
 
