@@ -47,7 +47,7 @@ public partial class HomeViewModel : ObservableObject, IDisposable
     private string _connectionDuration = "00:00:00";
 
     [ObservableProperty]
-    private Brush _powerButtonBackground = new SolidColorBrush(Color.FromArgb(15, 85, 85, 107));
+    private Brush _powerButtonBackground = new SolidColorBrush(Color.FromArgb(15, DisconnectedGray.R, DisconnectedGray.G, DisconnectedGray.B));
 
     [ObservableProperty]
     private Brush _powerButtonBorder = new SolidColorBrush(DisconnectedGray);
@@ -64,7 +64,6 @@ public partial class HomeViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private PulseAnimation _pulseMode = PulseAnimation.None;
 
-    // Redesign Properties
     [ObservableProperty]
     private Brush _ringBrush = new SolidColorBrush(DisconnectedGray);
 
@@ -517,8 +516,7 @@ public partial class HomeViewModel : ObservableObject, IDisposable
                     // This text is visible only until the following Disconnecting state change
                     // replaces the subtitle.
                     ServerSubtitle = "Switch timed out — resetting…";
-                    var disconnectTask = _vpnConnectionManager.DisconnectAsync();
-                    return disconnectTask;
+                    return _vpnConnectionManager.DisconnectAsync();
                 });
                 // Only one reset is attempted per watchdog run, whether or not the recheck above
                 // went ahead.
